@@ -1,0 +1,21 @@
+using System.CodeDom.Compiler;
+using System.ComponentModel;
+using System.Diagnostics;
+using System.Runtime.CompilerServices;
+using Microsoft.VisualBasic;
+using Microsoft.VisualBasic.ApplicationServices;
+using Microsoft.VisualBasic.CompilerServices;
+using Microsoft.VisualBasic.Devices;
+
+namespace SoldaVia.My
+{
+    [GeneratedCode("MyTemplate", "8.0.0.0")]
+    [EditorBrowsable(EditorBrowsableState.Never)]
+    internal class MyApplication : ApplicationBase
+    {
+        [DebuggerNonUserCode]
+        public MyApplication()
+        {
+        }
+    }
+}

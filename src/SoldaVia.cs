@@ -1,0 +1,181 @@
+using Microsoft.VisualBasic;
+using Microsoft.VisualBasic.CompilerServices;
+using System;
+using System.Diagnostics;
+using System.Drawing;
+using System.Runtime.CompilerServices;
+using System.Threading;
+using System.Windows.Forms;
+using avilib;
+
+namespace SoldaVia
+{
+    public class SoldaVia
+    {
+        private Thread t;
+        private int FRAME_RATE;
+        private int w;
+        private int h;
+        private string Pfad;
+        private Image[] bit;
+        private string msg;
+        private AviErrorEventHandler AviErrorEvent;
+        private AviFinishedEventHandler AviFinishedEvent;
+        private AviProgressEventHandler AviProgressEvent;
+
+        public SoldaVia()
+        {
+            FRAME_RATE = 10;
+            w = 32;
+            h = 32;
+            msg = "Video created!";
+        }
+
+        public void setmessage(string message = "Video created!")
+        {
+            msg = message;
+        }
+
+        public void CreateAVIFile(Image[] images, int FrameRate, int width, int height, string path)
+        {
+            bit = images;
+            FRAME_RATE = FrameRate;
+            w = width;
+            h = height;
+            Pfad = path;
+            // Each call starts a new thread and overwrites t, so Cancel only aborts the most
+            // recent run.
+            t = new Thread(go);
+            t.Start();
+        }
+
+        public void Cancel()
+        {
+            try
+            {
+                t.Abort();
+            }
+            catch (Exception ex)
+            {
+                ProjectData.SetProjectError(ex);
+                ProjectData.ClearProjectError();
+            }
+        }
+
+        /// <summary>
+        /// Runs on the worker thread, so every event, including AviError, is raised off the UI
+        /// thread; Windows Forms handlers must marshal to their control before touching it.
+        /// </summary>
+        private void go()
+        {
+            uint FrameRate;
+            AviWriter writer;
+            // A negative frame rate throws OverflowException here, before the writer is opened.
+            FrameRate = Convert.ToUInt32(FRAME_RATE);
+
+            writer = new AviWriter();
+            Bitmap bitmap = writer.Open(Pfad, FrameRate, w, h);
+            Graphics g = Graphics.FromImage(bitmap);
+            int i;
+            try
+            {
+                int upper = checked(bit.Length - 1);
+
+                for (i = 0; i <= upper; i = checked(i + 1))
+                {
+                    // The maximum is the last index, not the count: for 5 images the values run 0
+                    // to 4, each sent before its frame is drawn.
+                    AviProgressEvent?.Invoke(i, checked(bit.Length - 1));
+                    // Clearing to black first keeps parts of the previous frame from showing
+                    // through transparent or partly covered areas of the next image.
+                    g.Clear(Color.Black);
+                    // RotateFlip changes the caller's image in place, so passing the same array to
+                    // CreateAVIFile twice writes the frames flipped back the other way.
+                    bit[i].RotateFlip(RotateFlipType.Rotate180FlipX);
+                    g.DrawImage(bit[i], 0, 0, w, h);
+                    writer.AddFrame();
+                }
+
+                // Close must come before AviFinished, so handlers only see the event once the file
+                // is complete.
+                writer.Close();
+                AviFinishedEvent?.Invoke();
+                MessageBox.Show(msg, "Selleren AVI Creator", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
+            }
+            catch (Exception ex)
+            {
+                ProjectData.SetProjectError(ex);
+                Exception error = ex;
+                try
+                {
+                    // Close is attempted again so a failed or aborted run still releases the file;
+                    // a second failure is swallowed so the original error is the one reported.
+                    writer.Close();
+                }
+                catch (Exception ex2)
+                {
+                    // Objekt existiert nicht mehr. Da Thread halt früher gestoppt wurde als Projekt geschlossen wurde.
+                    ProjectData.SetProjectError(ex2);
+                    ProjectData.ClearProjectError();
+                }
+
+                AviErrorEvent?.Invoke(error);
+                ProjectData.ClearProjectError();
+            }
+        }
+
+        public event AviErrorEventHandler AviError
+        {
+            [MethodImpl(MethodImplOptions.Synchronized)]
+            [DebuggerNonUserCode]
+            add
+            {
+                AviErrorEvent += value;
+            }
+            [MethodImpl(MethodImplOptions.Synchronized)]
+            [DebuggerNonUserCode]
+            remove
+            {
+                AviErrorEvent -= value;
+            }
+        }
+
+        public event AviFinishedEventHandler AviFinished
+        {
+            [MethodImpl(MethodImplOptions.Synchronized)]
+            [DebuggerNonUserCode]
+            add
+            {
+                AviFinishedEvent += value;
+            }
+            [MethodImpl(MethodImplOptions.Synchronized)]
+            [DebuggerNonUserCode]
+            remove
+            {
+                AviFinishedEvent -= value;
+            }
+        }
+
+        public event AviProgressEventHandler AviProgress
+        {
+            [MethodImpl(MethodImplOptions.Synchronized)]
+            [DebuggerNonUserCode]
+            add
+            {
+                AviProgressEvent += value;
+            }
+            [MethodImpl(MethodImplOptions.Synchronized)]
+            [DebuggerNonUserCode]
+            remove
+            {
+                AviProgressEvent -= value;
+            }
+        }
+
+        public delegate void AviErrorEventHandler(Exception ex);
+
+        public delegate void AviFinishedEventHandler();
+
+        public delegate void AviProgressEventHandler(int value, int maximum);
+    }
+}
