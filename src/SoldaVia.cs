@@ -118,8 +118,12 @@ namespace SoldaVia
                     ProjectData.SetProjectError(ex2);
                     ProjectData.ClearProjectError();
                 }
+                finally
+                {
+                    // Mono raises a caught abort again when this try is left, so the event is raised here.
+                    AviErrorEvent?.Invoke(error);
+                }
 
-                AviErrorEvent?.Invoke(error);
                 ProjectData.ClearProjectError();
             }
         }
