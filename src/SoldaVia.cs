@@ -89,10 +89,8 @@ namespace SoldaVia
                     // Clearing to black first keeps parts of the previous frame from showing
                     // through transparent or partly covered areas of the next image.
                     g.Clear(Color.Black);
-                    // RotateFlip changes the caller's image in place, so passing the same array to
-                    // CreateAVIFile twice writes the frames flipped back the other way.
-                    bit[i].RotateFlip(RotateFlipType.Rotate180FlipX);
-                    g.DrawImage(bit[i], 0, 0, w, h);
+                    // Drawn flipped top to bottom, as the writer stores the frame's rows bottom-up.
+                    g.DrawImage(bit[i], new[] { new Point(0, h), new Point(w, h), new Point(0, 0) });
                     writer.AddFrame();
                 }
 
