@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using Xunit;
 using Avi = SoldaVia.SoldaVia;
@@ -79,12 +80,8 @@ public class SoldaViaTests : IDisposable
 
         byte[] second = Run(images, 10);
         Assert.Equal(10, BitConverter.ToInt32(second, 132));
-        Assert.Equal(first.Length, second.Length);
-        for (int i = 0; i < 3; i++)
-        {
-            Assert.Equal(Pixel(first, i, 0), Pixel(second, i, 0));
-            Assert.Equal(Pixel(first, i, 3), Pixel(second, i, 3));
-        }
+        // Frames and index, everything after the headers, are the same as the first video's.
+        Assert.Equal(first.Skip(224), second.Skip(224));
     }
 
     [Fact]
