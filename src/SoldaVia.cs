@@ -69,16 +69,17 @@ namespace SoldaVia
         private void go()
         {
             uint FrameRate;
-            AviWriter writer;
-            // A negative frame rate throws OverflowException here, before the writer is opened.
-            FrameRate = Convert.ToUInt32(FRAME_RATE);
-
-            writer = new AviWriter();
-            Bitmap bitmap = writer.Open(Pfad, FrameRate, w, h);
-            Graphics g = Graphics.FromImage(bitmap);
+            AviWriter writer = null;
+            Graphics g = null;
             int i;
             try
             {
+                // A negative frame rate throws OverflowException here, before the writer is opened.
+                FrameRate = Convert.ToUInt32(FRAME_RATE);
+
+                writer = new AviWriter();
+                Bitmap bitmap = writer.Open(Pfad, FrameRate, w, h);
+                g = Graphics.FromImage(bitmap);
                 int upper = checked(bit.Length - 1);
 
                 for (i = 0; i <= upper; i = checked(i + 1))
@@ -94,6 +95,7 @@ namespace SoldaVia
                     writer.AddFrame();
                 }
 
+                g.Dispose();
                 // Close must come before AviFinished, so handlers only see the event once the file
                 // is complete.
                 writer.Close();
@@ -106,6 +108,7 @@ namespace SoldaVia
                 Exception error = ex;
                 try
                 {
+                    g?.Dispose();
                     // Close is attempted again so a failed or aborted run still releases the file;
                     // a second failure is swallowed so the original error is the one reported.
                     writer.Close();

@@ -93,10 +93,13 @@ public class SoldaViaTests : IDisposable
     }
 
     [Fact]
-    public void BadFrameReachesAviErrorAndReleasesTheFile()
+    public void BadFrameOrRateReachesAviErrorAndReleasesTheFile()
     {
         avi.CreateAVIFile(new Image[] { Picture(Color.Red, Color.Blue), null }, 5, 4, 4, path);
         AssertFailedAndReleased<ArgumentNullException>();
+        failed.Reset();
+        avi.CreateAVIFile(new Image[] { Picture(Color.Red, Color.Blue) }, -1, 4, 4, path);
+        AssertFailedAndReleased<OverflowException>();
     }
 
     private void AssertFailedAndReleased<T>()
