@@ -12,12 +12,12 @@ namespace SoldaVia
 {
     public class SoldaVia
     {
-        private Thread t;
-        private int FRAME_RATE;
+        private Thread thread;
+        private int frameRate;
         private int w;
         private int h;
         private string Pfad;
-        private Image[] bit;
+        private Image[] images;
         private string msg;
         private AviErrorEventHandler AviErrorEvent;
         private AviFinishedEventHandler AviFinishedEvent;
@@ -25,7 +25,7 @@ namespace SoldaVia
 
         public SoldaVia()
         {
-            FRAME_RATE = 10;
+            frameRate = 10;
             w = 32;
             h = 32;
             msg = "Video created!";
@@ -38,22 +38,22 @@ namespace SoldaVia
 
         public void CreateAVIFile(Image[] images, int FrameRate, int width, int height, string path)
         {
-            bit = images;
-            FRAME_RATE = FrameRate;
+            this.images = images;
+            frameRate = FrameRate;
             w = width;
             h = height;
             Pfad = path;
-            // Each call starts a new thread and overwrites t, so Cancel only aborts the most
+            // Each call starts a new thread and replaces the stored one, so Cancel only aborts the most
             // recent run.
-            t = new Thread(go);
-            t.Start();
+            thread = new Thread(go);
+            thread.Start();
         }
 
         public void Cancel()
         {
             try
             {
-                t.Abort();
+                thread.Abort();
             }
             catch (Exception ex)
             {
@@ -75,23 +75,23 @@ namespace SoldaVia
             try
             {
                 // A negative frame rate throws OverflowException here, before the writer is opened.
-                FrameRate = Convert.ToUInt32(FRAME_RATE);
+                FrameRate = Convert.ToUInt32(frameRate);
 
                 writer = new AviWriter();
                 Bitmap bitmap = writer.Open(Pfad, FrameRate, w, h);
                 g = Graphics.FromImage(bitmap);
-                int upper = checked(bit.Length - 1);
+                int upper = checked(images.Length - 1);
 
                 for (i = 0; i <= upper; i = checked(i + 1))
                 {
                     // The maximum is the last index, not the count: for 5 images the values run 0
                     // to 4, each sent before its frame is drawn.
-                    AviProgressEvent?.Invoke(i, checked(bit.Length - 1));
+                    AviProgressEvent?.Invoke(i, checked(images.Length - 1));
                     // Clearing to black first keeps parts of the previous frame from showing
                     // through transparent or partly covered areas of the next image.
                     g.Clear(Color.Black);
                     // Drawn flipped top to bottom, as the writer stores the frame's rows bottom-up.
-                    g.DrawImage(bit[i], new[] { new Point(0, h), new Point(w, h), new Point(0, 0) });
+                    g.DrawImage(images[i], new[] { new Point(0, h), new Point(w, h), new Point(0, 0) });
                     writer.AddFrame();
                 }
 
