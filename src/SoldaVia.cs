@@ -68,25 +68,22 @@ namespace SoldaVia
         /// </summary>
         private void go()
         {
-            uint FrameRate;
             AviWriter writer = null;
             Graphics g = null;
-            int i;
             try
             {
                 // A negative frame rate throws OverflowException here, before the writer is opened.
-                FrameRate = Convert.ToUInt32(frameRate);
+                uint rate = Convert.ToUInt32(frameRate);
 
                 writer = new AviWriter();
-                Bitmap bitmap = writer.Open(Pfad, FrameRate, w, h);
+                Bitmap bitmap = writer.Open(Pfad, rate, w, h);
                 g = Graphics.FromImage(bitmap);
-                int upper = checked(images.Length - 1);
 
-                for (i = 0; i <= upper; i = checked(i + 1))
+                for (int i = 0; i < images.Length; i++)
                 {
                     // The maximum is the last index, not the count: for 5 images the values run 0
                     // to 4, each sent before its frame is drawn.
-                    AviProgressEvent?.Invoke(i, checked(images.Length - 1));
+                    AviProgressEvent?.Invoke(i, images.Length - 1);
                     // Clearing to black first keeps parts of the previous frame from showing
                     // through transparent or partly covered areas of the next image.
                     g.Clear(Color.Black);
@@ -105,7 +102,6 @@ namespace SoldaVia
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception error = ex;
                 try
                 {
                     g?.Dispose();
@@ -122,7 +118,7 @@ namespace SoldaVia
                 finally
                 {
                     // Mono raises a caught abort again when this try is left, so the event is raised here.
-                    AviErrorEvent?.Invoke(error);
+                    AviErrorEvent?.Invoke(ex);
                 }
 
                 ProjectData.ClearProjectError();
